@@ -546,7 +546,7 @@ namespace SpiderLibrary
 
         protected void OnSerialPacketReceived(double[] voltage_Si_array, double[] voltage_InGaAs_array, byte status_gpio, byte gain_si, byte gain_ingaas)
         {
-            SafeInvoke(SerialPacketReceived, this, new SerialPacketReceivedEventArgs(voltage_Si_array, voltage_InGaAs_array, status_gpio, gain_si, gain_ingaas));
+            SafeInvoke(SerialPacketReceived, this, new SerialPacketReceivedEventArgs(voltage_InGaAs_array, voltage_Si_array, status_gpio, gain_si, gain_ingaas));
         }
 
         protected void OnGainInGaAsChanged(byte data)
