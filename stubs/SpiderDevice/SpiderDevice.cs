@@ -57,7 +57,7 @@ namespace SpiderDevice
         void Serve()
         {
             var fds = new[] { new PollFd { fd = master, events = 1 } };
-            var frame = new byte[4];
+            byte[] frame = new byte[4], buf = new byte[4];
             int got = 0;
             while (!stopping)
             {
@@ -75,8 +75,7 @@ namespace SpiderDevice
                 }
                 if (poll(fds, 1, timeout) <= 0)
                     continue;
-                var buf = new byte[4 - got];
-                int n = (int)read(master, buf, (IntPtr)buf.Length);
+                int n = (int)read(master, buf, (IntPtr)(4 - got));
                 if (n <= 0)
                     continue;
                 Array.Copy(buf, 0, frame, got, n);
