@@ -68,6 +68,8 @@ namespace SpiderLibrary
         // variables for FetchData
         private byte _bgwFetchData_Command = 0;
         private int _bgwFetchData_Data = 0;
+        // Guards the command slot, so a command and its data are posted and taken together.
+        private readonly object _bgwFetchData_Lock = new object();
 
         public SpiderClass()
         {
@@ -120,7 +122,7 @@ namespace SpiderLibrary
         /// <summary>
         /// Returns false while a worker is running, stopping or connected. The port is opened on
         /// the worker thread, so a true result does not mean the port opened; watch
-        /// SerialStatusChanged and IsActive.
+        /// SerialStatusChanged, SerialError and IsActive.
         /// </summary>
         public bool OpenConnection(string comPort)
         {
@@ -161,12 +163,15 @@ namespace SpiderLibrary
         /// </summary>
         public bool SetSamplingRate(int sampling_rate_index)
         {
-            if (sampling_rate_index <= 10)
+            if (sampling_rate_index >= 0 & sampling_rate_index <= 10)
             {
                 // The device takes a decimation factor, not a rate. Example: 500 Hz gives 24000000
                 // / 500 = 48000, and 120000 Hz gives 200.
-                _bgwFetchData_Data = sampling2decimation(sampling_rate_combo[sampling_rate_index]);
-                _bgwFetchData_Command = SET_DECIMATION_RATE;
+                lock (_bgwFetchData_Lock)
+                {
+                    _bgwFetchData_Data = sampling2decimation(sampling_rate_combo[sampling_rate_index]);
+                    _bgwFetchData_Command = SET_DECIMATION_RATE;
+                }
                 return true;
             }
             return false;
@@ -174,20 +179,29 @@ namespace SpiderLibrary
 
         public bool OneShot()
         {
-            _bgwFetchData_Data = 0;
-            _bgwFetchData_Command = START_ONESHOT;
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = 0;
+                _bgwFetchData_Command = START_ONESHOT;
+            }
             return true;
         }
         public bool StartContinuous()
         {
-            _bgwFetchData_Data = 0;
-            _bgwFetchData_Command = START_CONTINUOUS;
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = 0;
+                _bgwFetchData_Command = START_CONTINUOUS;
+            }
             return true;
         }
         public bool StopContinuous()
         {
-            _bgwFetchData_Data = 0;
-            _bgwFetchData_Command = STOP_CONTINUOUS;
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = 0;
+                _bgwFetchData_Command = STOP_CONTINUOUS;
+            }
             return true;
         }
 
@@ -199,8 +213,11 @@ namespace SpiderLibrary
             GPIOstatusOld = 0xFF;
             GainSiOld = 0xFF;
             GainInGaAsOld = 0xFF;
-            _bgwFetchData_Data = 0;
-            _bgwFetchData_Command = READ_STATUS;
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = 0;
+                _bgwFetchData_Command = READ_STATUS;
+            }
             return true;
         }
         
@@ -208,8 +225,11 @@ namespace SpiderLibrary
         {
             if (index < 8)
             {
-                _bgwFetchData_Data = index;
-                _bgwFetchData_Command = SET_GAIN_INGAAS;
+                lock (_bgwFetchData_Lock)
+                {
+                    _bgwFetchData_Data = index;
+                    _bgwFetchData_Command = SET_GAIN_INGAAS;
+                }
                 return true;
             }
             else
@@ -217,16 +237,22 @@ namespace SpiderLibrary
         }
         public bool TriggerOutMode(int index)
         {
-            _bgwFetchData_Data = index;
-            _bgwFetchData_Command = TRIGGER_OUT_MODE;
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = index;
+                _bgwFetchData_Command = TRIGGER_OUT_MODE;
+            }
             return true;
         }
         public bool SetGainSi(int index)
         {
             if (index < 8)
             {
-                _bgwFetchData_Data = index;
-                _bgwFetchData_Command = SET_GAIN_SI;
+                lock (_bgwFetchData_Lock)
+                {
+                    _bgwFetchData_Data = index;
+                    _bgwFetchData_Command = SET_GAIN_SI;
+                }
                 return true;
             }
             else
@@ -234,27 +260,39 @@ namespace SpiderLibrary
         }
         public bool IncGainSi()
         {
-            _bgwFetchData_Data = 0;
-            _bgwFetchData_Command = INC_GAIN_SI;
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = 0;
+                _bgwFetchData_Command = INC_GAIN_SI;
+            }
             return true;
         }
         public bool IncGainInGaAs()
         {
-            _bgwFetchData_Data = 0;
-            _bgwFetchData_Command = INC_GAIN_INGAAS;
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = 0;
+                _bgwFetchData_Command = INC_GAIN_INGAAS;
+            }
             return true;
         }
 
         public bool DecGainSi()
         {
-            _bgwFetchData_Data = 0;
-            _bgwFetchData_Command = DEC_GAIN_SI;
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = 0;
+                _bgwFetchData_Command = DEC_GAIN_SI;
+            }
             return true;
         }
         public bool DecGainInGaAs()
         {
-            _bgwFetchData_Data = 0;
-            _bgwFetchData_Command = DEC_GAIN_INGAAS;
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = 0;
+                _bgwFetchData_Command = DEC_GAIN_INGAAS;
+            }
             return true;
         }
         /// <summary>
@@ -283,10 +321,13 @@ namespace SpiderLibrary
 
             // The 24-bit payload puts the function in bits 16 and up and the 16-bit sample count
             // below it.
-            _bgwFetchData_Data = (function << 16) +  data;
-            // Enable, edge and pin are packed into the opcode itself. Example: enabled, rising
-            // edge, GPIO 2 gives 0x80 + 0x40 + 0x20 + 1 = 0xE1.
-            _bgwFetchData_Command = (byte)(SET_TRIGGER_FCN + (enable << 6) + (rise_Nfall << 5) + gpio);
+            lock (_bgwFetchData_Lock)
+            {
+                _bgwFetchData_Data = (function << 16) +  data;
+                // Enable, edge and pin are packed into the opcode itself. Example: enabled, rising
+                // edge, GPIO 2 gives 0x80 + 0x40 + 0x20 + 1 = 0xE1.
+                _bgwFetchData_Command = (byte)(SET_TRIGGER_FCN + (enable << 6) + (rise_Nfall << 5) + gpio);
+            }
 
             return true;
         }
@@ -303,8 +344,11 @@ namespace SpiderLibrary
             {
                 // The port index goes in bits 8 and up and the direction in bit 0. Example: GPIO 3
                 // as output gives 0x201.
-                _bgwFetchData_Data = direction | (gpio << 8);
-                _bgwFetchData_Command = SET_DIR_GPIO;
+                lock (_bgwFetchData_Lock)
+                {
+                    _bgwFetchData_Data = direction | (gpio << 8);
+                    _bgwFetchData_Command = SET_DIR_GPIO;
+                }
                 return true;
             }
             return false;
@@ -319,8 +363,11 @@ namespace SpiderLibrary
             gpio--;
             if (gpio < 3 & status < 2)
             {
-                _bgwFetchData_Data = status | (gpio << 8);
-                _bgwFetchData_Command = SET_STATUS_GPIO;
+                lock (_bgwFetchData_Lock)
+                {
+                    _bgwFetchData_Data = status | (gpio << 8);
+                    _bgwFetchData_Command = SET_STATUS_GPIO;
+                }
                 return true;
             }
                 return false;
@@ -332,12 +379,15 @@ namespace SpiderLibrary
         public bool SetAdcDigFilter(int data)
         {
 
-            if (data < 2)
+            if (data >= 0 & data < 2)
             {
                 // Index 0 sends 0x00 and index 1 sends 0xAA as the filter payload.
                 byte[] wide_narrow = {0x00, 0xAA};
-                _bgwFetchData_Data = wide_narrow[data];
-                _bgwFetchData_Command = SET_ADC_DIGFILTER;
+                lock (_bgwFetchData_Lock)
+                {
+                    _bgwFetchData_Data = wide_narrow[data];
+                    _bgwFetchData_Command = SET_ADC_DIGFILTER;
+                }
                 return true;
             }
             else
@@ -352,8 +402,11 @@ namespace SpiderLibrary
 
             if (data < 2)
             {
-                _bgwFetchData_Data = data;
-                _bgwFetchData_Command = SET_ADC_POWERMODE;
+                lock (_bgwFetchData_Lock)
+                {
+                    _bgwFetchData_Data = data;
+                    _bgwFetchData_Command = SET_ADC_POWERMODE;
+                }
                 return true;
             }
             else
@@ -373,7 +426,7 @@ namespace SpiderLibrary
             // Gain and rate indices out of range fall back to 0 instead of failing.
             if (gain_index < 0 | gain_index > 7)
                 gain_index = 0;
-            if (SR_index > 10)
+            if (SR_index < 0 | SR_index > 10)
                 SR_index = 0;
 
             if (filter_index == 0)
@@ -428,9 +481,9 @@ namespace SpiderLibrary
             }
             catch (Exception)
             {
-
+                OnSerialError(SerialErrors.TransmissionError);
             }
-            // If Open failed, IsActive stays false and the loop below never runs.
+            // If Open failed, SerialError is raised, IsActive stays false and the loop below never runs.
             IsActive = port.IsOpen;
 
             while (!bgWorker.CancellationPending && port.IsOpen)
@@ -474,10 +527,13 @@ namespace SpiderLibrary
                             if (header_buffer[2] > 0x7F)   // if MSbit of status byte = '1' then data packet ready to be received
                             {
                                 // This busy-waits until the whole 1536-byte packet is buffered, so
-                                // a single Read returns it complete.
+                                // a single Read returns it complete. Cancelling the worker ends the
+                                // wait and closes the port.
                                 n = 0;
-                                while (n < PACKET_SIZE_STANDALONE)
+                                while (n < PACKET_SIZE_STANDALONE && !bgWorker.CancellationPending)
                                     n = port.BytesToRead;
+                                if (n < PACKET_SIZE_STANDALONE)
+                                    break;
 
                                 port.Read(buffer, 0, PACKET_SIZE_STANDALONE);
 
@@ -503,11 +559,18 @@ namespace SpiderLibrary
 
                     // The command is sent after packet handling, so it waits for any sample packet
                     // in progress.
-                    if (_bgwFetchData_Command > 0)
+                    // The slot is taken before sending, so a command posted meanwhile waits for the
+                    // next pass.
+                    byte command;
+                    int command_data;
+                    lock (_bgwFetchData_Lock)
                     {
-                        send_command_serial(_bgwFetchData_Command, _bgwFetchData_Data);
+                        command = _bgwFetchData_Command;
+                        command_data = _bgwFetchData_Data;
                         _bgwFetchData_Command = 0;
                     }
+                    if (command > 0)
+                        send_command_serial(command, command_data);
 
                 }
                 catch (System.IO.IOException)

@@ -146,6 +146,12 @@ namespace SpiderDevice
             Send(packet);
         }
 
+        // A header that flags a packet, then nothing: an instrument that stops mid-packet.
+        public void BreakOffPacket()
+        {
+            Send(Header(0x80));
+        }
+
         void Send(byte[] data)
         {
             for (int done = 0; done < data.Length && !stopping;)

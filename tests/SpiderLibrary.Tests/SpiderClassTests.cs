@@ -40,14 +40,12 @@ namespace SpiderLibrary.Tests
             WaitFor(() => spider.IsActive);
         }
 
-        // A setter fills a single slot, which the worker clears just after sending; wait for the
-        // device to apply it, and let the worker clear the slot, before the next one.
+        // A setter fills a single slot; wait for the device to apply it before the next one.
         void Post(Func<bool> setter)
         {
             int frames = device.Frames;
             Assert.True(setter());
             WaitFor(() => device.Frames > frames);
-            Thread.Sleep(20);
         }
 
         public void Dispose()
@@ -69,6 +67,10 @@ namespace SpiderLibrary.Tests
             WaitFor(() => !spider.IsActive);
             WaitFor(() => OpenConnection(spider, device.PortName));
             WaitFor(() => spider.IsActive);
+            device.BreakOffPacket();
+            Thread.Sleep(100);
+            spider.CloseConnection();
+            WaitFor(() => !spider.IsActive);
 
             var missing = new SpiderClass();
             Assert.True(missing.OpenConnection("/dev/no-such-port"));
@@ -144,6 +146,9 @@ namespace SpiderLibrary.Tests
             spider.GainSiChanged += (s, e) => si = e.ReceivedData;
             spider.GainInGaAsChanged += (s, e) => ingaas = e.ReceivedData;
             Open();
+            // Each command posted as soon as the last one is applied must reach the device.
+            for (int i = 0; i < 100; i++)
+                Post(() => spider.SetGainSi(i % 8));
             Post(() => spider.SetGainSi(5));
             WaitFor(() => si == 5);
             Post(() => spider.SetGainInGaAs(4));
