@@ -75,7 +75,7 @@ namespace SpiderLibrary
         {
             bgWorker = new BackgroundWorker();
             bgWorker.WorkerSupportsCancellation = true;
-            bgWorker.DoWork += new DoWorkEventHandler(bgWorker_DoWork);
+            bgWorker.DoWork += bgWorker_DoWork;
         }
         #endregion
 
@@ -127,7 +127,7 @@ namespace SpiderLibrary
         public bool OpenConnection(string comPort)
         {
             COMPort = comPort;
-            if ((bgWorker.IsBusy || bgWorker.CancellationPending) || IsActive)
+            if (bgWorker.IsBusy || bgWorker.CancellationPending || IsActive)
                 return false;
 
             try
@@ -431,15 +431,15 @@ namespace SpiderLibrary
 
             if (filter_index == 0)
             {
-                digital_bw_Hz = sampling_rate_combo[(SR_index)] * 0.433;
+                digital_bw_Hz = sampling_rate_combo[SR_index] * 0.433;
             }
             else
             {
-                digital_bw_Hz = sampling_rate_combo[(SR_index)] * 0.2617;
+                digital_bw_Hz = sampling_rate_combo[SR_index] * 0.2617;
             }
 
-            if (analog_bw_Hz[(gain_index)] < digital_bw_Hz)
-                eq_bw = Math.Round(0.001 * analog_bw_Hz[(gain_index)], 2, MidpointRounding.ToEven);  // in kHz
+            if (analog_bw_Hz[gain_index] < digital_bw_Hz)
+                eq_bw = Math.Round(0.001 * analog_bw_Hz[gain_index], 2, MidpointRounding.ToEven);  // in kHz
             else
                 eq_bw = Math.Round(0.001 * digital_bw_Hz, 2, MidpointRounding.ToEven);  // in kHz
 
@@ -495,7 +495,7 @@ namespace SpiderLibrary
                     if (n >= HEADER_STANDALONE)
                     {
                         // A header is 0xF1 0xF1, then a status byte, then a gain byte.
-                        port.Read(header_buffer, 0, 4);  //to test if first read is the header packet
+                        port.Read(header_buffer, 0, HEADER_STANDALONE);  //to test if first read is the header packet
 
                         if (header_buffer[0] == 0xF1 & header_buffer[1] == 0xF1)  //if first byte is the header
                         {
