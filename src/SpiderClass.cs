@@ -603,7 +603,6 @@ namespace SpiderLibrary
             int oscRate = 24000000;
 
             int decimation = oscRate / sampling_rate;
-            sampling_rate = oscRate / decimation;
             return decimation;
         }
 
