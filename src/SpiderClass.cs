@@ -11,7 +11,7 @@ namespace SpiderLibrary
     /// </summary>
     public class SpiderClass
     {
-        #region Instruction oppcodes
+        #region Instruction opcodes
         private const byte SET_DECIMATION_RATE = 0x10;
         private const byte SET_GAIN_SI = 0x11;
         private const byte SET_GAIN_INGAAS = 0x12;
